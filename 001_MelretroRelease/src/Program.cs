@@ -15,9 +15,9 @@ namespace Melretro.Release
             {
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                // BaseDirectory ends with a backslash. Without the trim, GetDirectoryName would
+                // BaseDirectory ends with a separator. Without the trim, GetDirectoryName would
                 // return the exe folder itself instead of its parent install folder.
-                string exeDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+                string exeDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(System.IO.Path.DirectorySeparatorChar);
                 string installDir = System.IO.Path.GetDirectoryName(exeDir);
                 string runtime = System.IO.Path.Combine(installDir, "runtime-1.1.0-preview.2");
                 string python = System.IO.Path.Combine(runtime, "python", "python.exe");

@@ -164,7 +164,7 @@ namespace Melretro.Release {
 		private static void Unpack(string zip, string destination, Func<string,string> map, CancellationToken token) { using (FileStream s = File.OpenRead(zip)) Unpack(s, destination, map, token); }
 		private static void Unpack(Stream zip, string destination, Func<string,string> map, CancellationToken token) {
 			DirectoryAt(destination);
-			string fullDestination = Path.GetFullPath(destination).TrimEnd('\\') + "\\";
+			string fullDestination = Path.GetFullPath(destination).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 			using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Read, true)) {
 				foreach (ZipArchiveEntry entry in archive.Entries) {
 					token.ThrowIfCancellationRequested();
@@ -242,7 +242,7 @@ namespace Melretro.Release {
 					// The bundle is hashed in full before unpacking, so the stream must be
 					// seekable; the position is reset to zero right after so the zip reader starts
 					// from the beginning.
-					if (bundle == null || Digest(bundle) != "6b8ebce98d34aad80ab8b12dc16c47c019262c8670ef2d2b5452c0ca19145db6")
+					if (bundle == null || Digest(bundle) != ReleasePins.PayloadSha256)
 						throw new IOException("ملف التثبيت ناقص أو تالف. نزّله من موقع آياتي مرة تانية.");
 					bundle.Position = 0;
 					Unpack(bundle, work, name => name.StartsWith("app/", StringComparison.Ordinal) || name.StartsWith("data/", StringComparison.Ordinal) || name.StartsWith("setup/", StringComparison.Ordinal) ? name : null, token);
