@@ -198,7 +198,7 @@ def sibling(request):
               if request.get("backgroundPath") else None, "aspect": request.get("aspect")}
     with open(os.path.splitext(request["destination"])[0] + ".source.json", "x",
               encoding="utf-8") as stream:
-        json.dump(source, stream, ensure_ascii=False, indent=1)
+        json.dump(source, stream, ensure_ascii=False)
 
 
 def destination(request):
@@ -227,6 +227,28 @@ def filter_value(value):
     return value
 
 
+def ass(cues, width, height, arabic):
+    """The cues as ASS subtitles for libass, centred: the Quran text in the bundled Hafs_20.ttf
+    (Amiri Quran, whose tall line height asks for a larger size), translations in DejaVu Sans."""
+    def clock(seconds):
+        centiseconds = int(round(seconds * 100))
+        return "%d:%02d:%02d.%02d" % (centiseconds // 360000, centiseconds // 6000 % 60,
+                                      centiseconds // 100 % 60, centiseconds % 100)
+    font, size = ("Amiri Quran", min(width, height) // 4) if arabic else (
+        "DejaVu Sans", min(width, height) // 16)
+    return ("[Script Info]\nScriptType: v4.00+\nPlayResX: %d\nPlayResY: %d\nWrapStyle: 0\n\n"
+            "[V4+ Styles]\nFormat: Name, Fontname, Fontsize, PrimaryColour, SecondaryColour, "
+            "OutlineColour, BackColour, Bold, Italic, Underline, StrikeOut, ScaleX, ScaleY, Spacing, "
+            "Angle, BorderStyle, Outline, Shadow, Alignment, MarginL, MarginR, MarginV, Encoding\n"
+            "Style: Default,%s,%d,&H00FFFFFF,&H00FFFFFF,&H00000000,&H80000000,0,0,0,0,"
+            "100,100,0,0,1,%d,0,5,%d,%d,0,1\n\n[Events]\n"
+            "Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text\n" % (
+                width, height, font, size, max(2, size // 24), width // 14, width // 14) +
+            "".join("Dialogue: 0,%s,%s,Default,,0,0,0,,%s\n" % (
+                clock(start), clock(end), " ".join(text.split()).replace("{", "\\{"))
+                for start, end, text in cues))
+
+
 def render(request, options):
     path = destination(request)
     cues = captions(request, options)
@@ -248,16 +270,14 @@ def render(request, options):
         inputs = ["-loop", "1", "-framerate", "30", "-i", background]
     os.makedirs(options.scratch, exist_ok=True)
     work = tempfile.mkdtemp(prefix="render-", dir=options.scratch)
-    captions_file = os.path.join(work, "captions.srt")
+    captions_file = os.path.join(work, "captions.ass")
     video = os.path.join(work, "video.mp4")
     with open(captions_file, "w", encoding="utf-8") as stream:
-        stream.write(srt(cues))
-    style = "FontName=Amiri Quran,FontSize=%d,Alignment=5,Outline=2,Shadow=1,MarginL=20,MarginR=20" % (
-        14 if width > height else 18)
+        stream.write(ass(cues, width, height, request.get("edition") == "arabic"))
     graph = ("[0:v]scale=%d:%d:force_original_aspect_ratio=increase,crop=%d:%d,setsar=1,"
-             "subtitles=filename=%s:fontsdir=%s:force_style=%s,format=yuv420p[v]" % (
+             "ass=filename=%s:fontsdir=%s:shaping=complex,format=yuv420p[v]" % (
                  width, height, width, height, filter_value(captions_file),
-                 filter_value(options.data), filter_value(style)))
+                 filter_value(options.data)))
     command = [options.ffmpeg, "-nostdin", "-v", "error", "-progress", "pipe:1", "-nostats",
                *inputs, "-i", audio, "-filter_complex", graph, "-map", "[v]", "-map", "1:a:0",
                "-r", "30", "-c:v", "libx264", "-preset", "veryfast", "-c:a", "aac", "-b:a", "160k",
