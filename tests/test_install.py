@@ -1,5 +1,7 @@
 """Issue: build both programs, install the Studio from its bundle, start it and pass its self-check."""
 import glob
+import hashlib
+import json
 import os
 import shutil
 import subprocess
@@ -109,3 +111,24 @@ def test_installer_window_installs_saves_the_folder_and_opens_the_studio(tmp_pat
         for process in processes:
             process.kill()
         subprocess.run(["pkill", "-f", os.path.join(chosen, "app-")])
+
+
+def test_downloader_resumes_a_partial_file_and_refuses_a_wrong_hash(install, tmp_path):
+    python = os.path.join(install[0], "runtime-" + VERSION, "python", "python.exe")
+    script = os.path.join(os.path.dirname(OUT), "002_MelretroRelease", "setup", "download_assets.py")
+    payload = os.urandom(3 << 20)
+    (tmp_path / "source.bin").write_bytes(payload)
+    (tmp_path / "asset.bin").write_bytes(payload[:1 << 20])
+    asset = {"name": "asset.bin", "url": "file://%s/source.bin" % tmp_path,
+             "sha256": hashlib.sha256(payload).hexdigest(), "size": len(payload)}
+
+    def download(pin):
+        return subprocess.run(["mono", python, "-I", "-B", script, str(tmp_path), "--one"],
+                              input=json.dumps(pin), capture_output=True, text=True, timeout=60)
+    run = download(asset)
+    assert run.returncode == 0 and run.stdout.split("\n")[0] == "%d %d" % (1 << 20, len(payload))
+    assert run.stdout.split("\n")[-2] == "%d %d" % (len(payload), len(payload))
+    assert (tmp_path / "asset.bin").read_bytes() == payload
+    run = download(dict(asset, name="other.bin", sha256="0" * 64))
+    assert run.returncode == 1 and "SHA-256" in run.stderr.strip().split("\n")[-1]
+    assert not (tmp_path / "other.bin").exists()

@@ -278,7 +278,7 @@ def render(request, options):
              "ass=filename=%s:fontsdir=%s:shaping=complex,format=yuv420p[v]" % (
                  width, height, width, height, filter_value(captions_file),
                  filter_value(options.data)))
-    command = [options.ffmpeg, "-nostdin", "-v", "error", "-progress", "pipe:1", "-nostats",
+    command = [options.ffmpeg, "-nostdin", "-v", "error", "-xerror", "-progress", "pipe:1", "-nostats",
                *inputs, "-i", audio, "-filter_complex", graph, "-map", "[v]", "-map", "1:a:0",
                "-r", "30", "-c:v", "libx264", "-preset", "veryfast", "-c:a", "aac", "-b:a", "160k",
                "-shortest", "-t", "%.3f" % duration, "-movflags", "+faststart", video]
