@@ -376,6 +376,9 @@ def main():
     except Failure as failure:
         emit("error", message=str(failure))
         return 1
+    except OSError as error:
+        emit("error", message="تعذّر الوصول للملف %s: %s" % (error.filename or "", error.strerror))
+        return 1
     return 0
 
 
