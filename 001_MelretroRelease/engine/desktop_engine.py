@@ -48,6 +48,13 @@ def load_surahs(options):
         raise Failure("مكتبة المصحف مش كاملة. أعد فتح الإعداد للتحقق منها.")
 
 
+def recitation(request):
+    audio = request.get("audioPath")
+    if not isinstance(audio, str) or not os.path.isfile(audio):
+        raise Failure("ملف التلاوة مش موجود. اختاره تاني.")
+    return audio
+
+
 def find_surah(options, number):
     for surah in load_surahs(options):
         if surah["id"] == number:
@@ -126,11 +133,9 @@ def align(verses, heard, duration):
 
 def transcribe(request, options):
     surah = find_surah(options, request.get("surah"))
-    audio = request.get("audioPath")
     if not engine_ready(options):
         raise Failure("ملفات Turbo لسه مش جاهزة. شغّل الإعداد قبل التفريغ.")
-    if not isinstance(audio, str) or not os.path.isfile(audio):
-        raise Failure("ملف التلاوة مش موجود. اختاره تاني.")
+    audio = recitation(request)
     progress(5, "جاري قراءة التلاوة…")
     from faster_whisper import WhisperModel
     model = WhisperModel(options.model, device="cpu", compute_type="int8")
@@ -177,15 +182,20 @@ def captions(request, options):
              translated.get((row["surah"], row["ayah"])) or row["text"]) for row in rows]
 
 
-def stamp(seconds):
-    milliseconds = int(round(seconds * 1000))
-    return "%02d:%02d:%02d,%03d" % (milliseconds // 3600000, milliseconds // 60000 % 60,
-                                    milliseconds // 1000 % 60, milliseconds % 1000)
+def stamp(seconds, fraction=1000, pattern="%02d:%02d:%02d,%03d"):
+    """SRT's HH:MM:SS,mmm by default; ASS passes 100 and H:MM:SS.cc."""
+    units = int(round(seconds * fraction))
+    return pattern % (units // (3600 * fraction), units // (60 * fraction) % 60,
+                      units // fraction % 60, units % fraction)
 
 
 def srt(cues):
     return "".join("%d\n%s --> %s\n%s\n\n" % (number, stamp(start), stamp(end), text)
                    for number, (start, end, text) in enumerate(cues, 1))
+
+
+def source_path(path):
+    return os.path.splitext(path)[0] + ".source.json"
 
 
 def sibling(request):
@@ -196,8 +206,7 @@ def sibling(request):
               "audio": os.path.basename(request.get("audioPath") or ""),
               "background": os.path.basename(request["backgroundPath"])
               if request.get("backgroundPath") else None, "aspect": request.get("aspect")}
-    with open(os.path.splitext(request["destination"])[0] + ".source.json", "x",
-              encoding="utf-8") as stream:
+    with open(source_path(request["destination"]), "x", encoding="utf-8") as stream:
         json.dump(source, stream, ensure_ascii=False)
 
 
@@ -205,7 +214,7 @@ def destination(request):
     path = request.get("destination")
     if not isinstance(path, str) or not os.path.isabs(path):
         raise Failure("اختار مكان حفظ على جهازك.")
-    if os.path.exists(path) or os.path.exists(os.path.splitext(path)[0] + ".source.json"):
+    if os.path.exists(path) or os.path.exists(source_path(path)):
         raise Failure("الملف أو بيانات مصدره موجودين. اختار اسم جديد للحفظ.")
     return path
 
@@ -230,10 +239,7 @@ def filter_value(value):
 def ass(cues, width, height, arabic):
     """The cues as ASS subtitles for libass, centred: the Quran text in the bundled Hafs_20.ttf
     (Amiri Quran, whose tall line height asks for a larger size), translations in DejaVu Sans."""
-    def clock(seconds):
-        centiseconds = int(round(seconds * 100))
-        return "%d:%02d:%02d.%02d" % (centiseconds // 360000, centiseconds // 6000 % 60,
-                                      centiseconds // 100 % 60, centiseconds % 100)
+    clock = "%d:%02d:%02d.%02d"
     font, size = ("Amiri Quran", min(width, height) // 4) if arabic else (
         "DejaVu Sans", min(width, height) // 16)
     return ("[Script Info]\nScriptType: v4.00+\nPlayResX: %d\nPlayResY: %d\nWrapStyle: 0\n\n"
@@ -245,7 +251,7 @@ def ass(cues, width, height, arabic):
             "Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text\n" % (
                 width, height, font, size, max(2, size // 24), width // 14, width // 14) +
             "".join("Dialogue: 0,%s,%s,Default,,0,0,0,,%s\n" % (
-                clock(start), clock(end), " ".join(text.split()).replace("{", "\\{"))
+                stamp(start, 100, clock), stamp(end, 100, clock), " ".join(text.split()).replace("{", "\\{"))
                 for start, end, text in cues))
 
 
@@ -253,9 +259,7 @@ def render(request, options):
     path = destination(request)
     cues = captions(request, options)
     width, height = SIZES.get(request.get("aspect"), SIZES["9:16"])
-    audio, background = request.get("audioPath"), request.get("backgroundPath")
-    if not isinstance(audio, str) or not os.path.isfile(audio):
-        raise Failure("ملف التلاوة مش موجود. اختاره تاني.")
+    audio, background = recitation(request), request.get("backgroundPath")
     probe = subprocess.run([options.ffprobe, "-v", "error", "-show_entries", "format=duration",
                             "-of", "csv=p=0", audio], capture_output=True, text=True)
     try:
@@ -297,9 +301,7 @@ def render(request, options):
         shutil.move(video, path)
         sibling(request)
     finally:
-        for name in os.listdir(work):
-            os.remove(os.path.join(work, name))
-        os.rmdir(work)
+        shutil.rmtree(work)
     return {"path": path}
 
 
