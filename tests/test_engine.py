@@ -1,14 +1,15 @@
 """Issues: transcribe a recitation and align it (engine `transcribe`); export Arabic SRT,
 translation SRT and MP4, and import translation files (engine `subtitles`, `render`, `import`).
 Each goes through the engine command line that StudioWindow.Work uses, on an install made by the
-installer."""
+installer; an import after a transcription goes through the Studio's window."""
 import json
 import os
 import subprocess
+import time
 
 import pytest
 
-from conftest import engine, recitation, result
+from conftest import VERSION, click, engine, recitation, result, wait_window
 
 # Al-Fatiha as plain text, as a recogniser writes it: no harakat, hamza and alef forms as typed.
 FATIHA = ["بسم الله الرحمن الرحيم", "الحمد لله رب العالمين", "الرحمن الرحيم", "مالك يوم الدين",
@@ -166,3 +167,46 @@ def test_import_adds_a_valid_file_skips_an_installed_id_and_reports_a_faulty_one
         assert {"id": "my-edition", "language": "Test", "name": "Test"} in listed
     finally:
         os.remove(os.path.join(root, "data", "translations", "my-edition.json"))
+
+
+def test_importing_after_a_transcription_keeps_its_verses_for_export(install, fatiha, tmp_path):
+    root = install[0]
+    book = {"name": "Test", "language": "Test", "direction": "ltr",
+            "verses": [{"surah": 1, "ayah": 1, "text": "first"}]}
+    (tmp_path / "gui-edition.json").write_text(json.dumps(book))
+    window = subprocess.Popen(["mono", os.path.join(root, "app-" + VERSION, "Melretro.exe")])
+
+    def at(x, y):  # no window manager: places on the screen are fixed
+        subprocess.run(["xdotool", "mousemove", str(x), str(y), "click", "1"], check=True)
+        time.sleep(1)
+
+    def answer(path, y=580):  # the file dialog's name box
+        time.sleep(2)
+        at(734, y)
+        subprocess.run(["xdotool", "key", "ctrl+a", "type", "--delay", "20", path], check=True)
+        subprocess.run(["xdotool", "key", "Return"], check=True)
+    try:
+        wait_window("جاهز · 10 إصدار ترجمة. اختار ملف الصوت والسورة.")
+        click("١  اختار التلاوة")
+        answer(fatiha[0])
+        wait_window("اختار السورة وابدأ التفريغ.")
+        at(959, 258)  # the surah box, then its first item
+        at(908, 282)
+        click("٣  فرّغ التلاوة")
+        wait_window("تأكدت 7 من 7 آية")
+        click("استيراد ترجمة JSON")
+        answer(str(tmp_path / "gui-edition.json"))
+        click("OK")
+        wait_window("جاهز · 11 إصدار ترجمة. اختار ملف الصوت والسورة.")
+        click("SRT عربي")
+        answer(str(tmp_path / "after.srt"), 594)
+        for _ in range(60):
+            if os.path.exists(tmp_path / "after.srt"):
+                break
+            time.sleep(0.5)
+        assert [cue[2] for cue in cues(tmp_path / "after.srt")] == quran(root, 1)
+    finally:
+        window.kill()
+        imported = os.path.join(root, "data", "translations", "gui-edition.json")
+        if os.path.exists(imported):
+            os.remove(imported)

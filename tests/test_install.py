@@ -32,6 +32,7 @@ def test_prepare_lays_out_the_install_and_a_second_run_takes_the_cached_download
     again = run_setup("--prepare", root)
     assert "جاري التحقق: محرك Turbo" in again.stdout and "جاري تنزيل" not in again.stdout
     assert again.returncode == 1 and os.path.isfile(os.path.join(root, "runtime-" + VERSION, "ready"))
+    assert not glob.glob(os.path.join(root, ".setup-*"))
 
 
 def test_self_checks_pass_with_77_editions_and_fail_on_the_ten_bundled(install):
@@ -72,6 +73,17 @@ def test_a_changed_bundle_is_refused(tmp_path):
     assert run_setup("--prepare", str(target), setup_dir=str(tmp_path)).returncode == 1
     assert "ملف التثبيت ناقص أو تالف" in (target / "setup-error.txt").read_text()
     assert not glob.glob(str(target / "app-*"))
+
+
+def test_a_failed_download_leaves_no_work_folder(tmp_path):
+    ffmpeg = os.path.join(OUT, "downloads", "ffmpeg-stand-in.zip")
+    os.rename(ffmpeg, ffmpeg + ".away")
+    try:
+        assert run_setup("--prepare", str(tmp_path)).returncode == 1
+    finally:
+        os.rename(ffmpeg + ".away", ffmpeg)
+    assert "تعذّر تنزيل محرّك الفيديو" in (tmp_path / "setup-error.txt").read_text()
+    assert not glob.glob(str(tmp_path / ".setup-*"))
 
 
 def test_a_runtime_missing_a_file_shows_the_reinstall_message(install):

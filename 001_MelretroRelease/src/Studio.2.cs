@@ -108,6 +108,7 @@ internal static class Studio {
         private string backgroundPath;
         private object[] rows = new object[0];
         private bool complete;
+        private bool reloading;
         private bool libraryReady;
         private bool closing;
 
@@ -244,7 +245,8 @@ internal static class Studio {
                 preview.Invalidate();
             };
             surah.SelectedIndexChanged += delegate {
-                InvalidateRows();
+                // A library reload restores the same surah, so its verses stay.
+                if (!reloading) InvalidateRows();
                 RefreshControls();
             };
             view.Dock = DockStyle.Fill;
@@ -431,6 +433,7 @@ internal static class Studio {
                 }
                 surah.BeginUpdate();
                 edition.BeginUpdate();
+                reloading = true;
                 try {
                     surah.Items.Clear();
                     edition.Items.Clear();
@@ -450,6 +453,7 @@ internal static class Studio {
                     else SelectChoice(surah, oldSurah.Id);
                     SelectChoice(edition, oldEdition == null ? "arabic" : oldEdition.Id);
                 } finally {
+                    reloading = false;
                     surah.EndUpdate();
                     edition.EndUpdate();
                 }

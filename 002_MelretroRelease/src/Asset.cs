@@ -221,14 +221,15 @@ namespace Melretro.Release {
 		internal void Prepare(Action<string,int> report, CancellationToken token) {
 			if (Ready()) return;
 			DirectoryAt(root);
+			string work = null;
 			// The lock file is opened with FileShare.None so a second installer on the same folder
 			// fails to open it instead of racing; Ready is checked again inside because another
 			// run may have finished while this one waited.
-			using (new FileStream(Path.Combine(root, "install.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
+			using (new FileStream(Path.Combine(root, "install.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) try {
 				if (Ready()) return;
 				string parent = root;
 				string prefix = ".setup-";
-				string work = Path.Combine(parent, prefix + Guid.NewGuid().ToString("N").Substring(0,10));
+				work = Path.Combine(parent, prefix + Guid.NewGuid().ToString("N").Substring(0,10));
 				string bundled = Path.Combine(work, "runtime");
 				string pythonDir = Path.Combine(bundled, "python");
 				string ffmpegDir = Path.Combine(bundled, "ffmpeg");
@@ -308,6 +309,10 @@ namespace Melretro.Release {
 				File.WriteAllText(Path.Combine(bundled,"ready"),Version,Utf8);
 				PublishFolder(bundled,setup);
 				if (!Ready()) throw new IOException("التجهيز لم يكتمل.");
+			} finally {
+				// The work folder holds only what was not published, so it goes whether the run
+				// succeeded, failed or was cancelled; a failed delete must not hide the run's outcome.
+				if (Directory.Exists(work)) try { Directory.Delete(work, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
 			}
 		}
 
