@@ -34,7 +34,7 @@ namespace Melretro.Release {
 		private readonly AssetLock pins;
 		private readonly string root;
 		private readonly string cache;
-		private readonly string setup;
+		private readonly string runtime;
 		private readonly string package;
 		private readonly string model;
 		internal readonly string Payload;
@@ -48,16 +48,15 @@ namespace Melretro.Release {
 			if (string.IsNullOrWhiteSpace(location) || !Path.IsPathRooted(location) || location.StartsWith(@"\\", StringComparison.Ordinal))
 				throw new IOException("اختار مجلد على قرص محلي.");
 			root = Path.GetFullPath(location);
-			string bare = root.TrimEnd('\\');
-			if (bare == Path.GetPathRoot(root).TrimEnd('\\'))
+			if (root.TrimEnd('\\') == Path.GetPathRoot(root).TrimEnd('\\'))
 				throw new IOException("اختار مجلد فرعي بدل القرص كله.");
 			Payload = Path.Combine(root, "app-" + Version);
-			setup = Path.Combine(root, "runtime-" + Version);
+			runtime = Path.Combine(root, "runtime-" + Version);
 			cache = Path.Combine(root, "downloads-1.0.0-beta.1");
 			model = Path.Combine(root, "models", "turbo");
-			Python = Path.Combine(setup, "python", "python.exe");
-			FFmpeg = Path.Combine(setup, "ffmpeg", "ffmpeg.exe");
-			FFprobe = Path.Combine(setup, "ffmpeg", "ffprobe.exe");
+			Python = Path.Combine(runtime, "python", "python.exe");
+			FFmpeg = Path.Combine(runtime, "ffmpeg", "ffmpeg.exe");
+			FFprobe = Path.Combine(runtime, "ffmpeg", "ffprobe.exe");
 			package = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "resources.zip");
 			using (StreamReader r = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("melretro.assets"), Utf8)) {
 				pins = new JavaScriptSerializer { MaxJsonLength = 1000000 }.Deserialize<AssetLock>(r.ReadToEnd());
@@ -67,14 +66,14 @@ namespace Melretro.Release {
 		internal bool Ready() {
 			// Model files count only when each length equals its pinned size; their hashes are not
 			// checked here, so this stays quick enough to call at every start.
-			return File.Exists(Path.Combine(setup, "ready")) && File.Exists(Python) && File.Exists(FFmpeg) && File.Exists(FFprobe) && File.Exists(Path.Combine(Payload, "engine", "desktop_engine.py")) && File.Exists(ApplicationPath) && File.Exists(Path.Combine(setup, "python", "msvcp140.dll")) && File.Exists(Path.Combine(setup, "python", "msvcp140_1.dll")) && File.Exists(Path.Combine(root, "data", "arabic.json")) && File.Exists(Path.Combine(root, "data", "Hafs_20.ttf")) && File.Exists(Path.Combine(model, "model-source.json")) && pins.models.All(a => File.Exists(Path.Combine(model, a.name)) && new FileInfo(Path.Combine(model, a.name)).Length == a.size);
+			return File.Exists(Path.Combine(runtime, "ready")) && File.Exists(Python) && File.Exists(FFmpeg) && File.Exists(FFprobe) && File.Exists(Path.Combine(Payload, "engine", "desktop_engine.py")) && File.Exists(ApplicationPath) && File.Exists(Path.Combine(runtime, "python", "msvcp140.dll")) && File.Exists(Path.Combine(runtime, "python", "msvcp140_1.dll")) && File.Exists(Path.Combine(root, "data", "arabic.json")) && File.Exists(Path.Combine(root, "data", "Hafs_20.ttf")) && File.Exists(Path.Combine(model, "model-source.json")) && pins.models.All(a => File.Exists(Path.Combine(model, a.name)) && new FileInfo(Path.Combine(model, a.name)).Length == a.size);
 		}
 
 		internal string ApplicationPath { get { return Path.Combine(Payload, "Melretro.exe"); } }
 		internal string RootPath { get { return root; } }
 
 		internal void Open() {
-			using (Process p = Process.Start(ApplicationPath)) {
+			using (Process.Start(ApplicationPath)) {
 			}
 		}
 		/// <summary>
@@ -227,12 +226,10 @@ namespace Melretro.Release {
 			// run may have finished while this one waited.
 			using (new FileStream(Path.Combine(root, "install.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) try {
 				if (Ready()) return;
-				string parent = root;
-				string prefix = ".setup-";
-				work = Path.Combine(parent, prefix + Guid.NewGuid().ToString("N").Substring(0,10));
-				string bundled = Path.Combine(work, "runtime");
-				string pythonDir = Path.Combine(bundled, "python");
-				string ffmpegDir = Path.Combine(bundled, "ffmpeg");
+				work = Path.Combine(root, ".setup-" + Guid.NewGuid().ToString("N").Substring(0,10));
+				string runtimeStage = Path.Combine(work, "runtime");
+				string pythonDir = Path.Combine(runtimeStage, "python");
+				string ffmpegDir = Path.Combine(runtimeStage, "ffmpeg");
 				string appStage = Path.Combine(work, "app");
 				string dataStage = Path.Combine(work, "data");
 				DirectoryAt(cache);
@@ -263,8 +260,7 @@ namespace Melretro.Release {
 				string packages = Path.Combine(pythonDir, "site-packages");
 				for (int i = 0; i < pins.wheels.Length; i++) {
 					Asset a = pins.wheels[i];
-					string z = Fetch(a, cache, "مكونات التفريغ " + (i + 1) + " / " + pins.wheels.Length, report, token, python, download);
-					Unpack(z, packages, WheelPath, token);
+					Unpack(Fetch(a, cache, "مكونات التفريغ " + (i + 1) + " / " + pins.wheels.Length, report, token, python, download), packages, WheelPath, token);
 				}
 				File.WriteAllText(Path.Combine(pythonDir, "python313._pth"), "python313.zip\r\n.\r\nsite-packages\r\n", Utf8);
 				foreach (Asset a in pins.models) Fetch(a, model, a.name == "model.bin" ? "محرك Turbo" : "إعدادات Turbo", report, token, python, download);
@@ -304,10 +300,10 @@ namespace Melretro.Release {
 				// and the next run redoes the work.
 				PublishFolder(appStage,Payload);
 				PublishFolder(dataStage,existingData);
-				// The ready marker is written into the staged runtime before it is moved, so setup
-				// never contains a marker without the rest of the runtime beside it.
-				File.WriteAllText(Path.Combine(bundled,"ready"),Version,Utf8);
-				PublishFolder(bundled,setup);
+				// The ready marker is written into the staged runtime before it is moved, so the runtime
+				// folder never holds a marker without the rest of the runtime beside it.
+				File.WriteAllText(Path.Combine(runtimeStage,"ready"),Version,Utf8);
+				PublishFolder(runtimeStage,runtime);
 				if (!Ready()) throw new IOException("التجهيز لم يكتمل.");
 			} finally {
 				// The work folder holds only what was not published, so it goes whether the run

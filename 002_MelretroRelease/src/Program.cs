@@ -32,10 +32,10 @@ namespace Melretro.Release
                         // The callback prints only marquee steps (percent below zero) and exact
                         // multiples of 25, so a console run shows a few milestones instead of
                         // every progress tick.
-                        noninteractive.Prepare((s, percent) => {
+                        noninteractive.Prepare((message, percent) => {
                             if (percent < 0 || percent % 25 == 0)
                             {
-                                Console.WriteLine(s);
+                                Console.WriteLine(message);
                             }
                         }, CancellationToken.None);
                     }
@@ -66,7 +66,6 @@ namespace Melretro.Release
             }
             catch (Exception ex)
             {
-                string reason = ex.Message;
                 // Any two-argument call is treated as command-line mode even when the flag was not
                 // recognised, so failures go to a file in the given folder and never to a message
                 // box.
@@ -78,7 +77,7 @@ namespace Melretro.Release
                     catch (IOException) { } catch (UnauthorizedAccessException) { }
                     return 1;
                 }
-                MessageBox.Show(reason, "آياتي — تعذّر التشغيل", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(ex.Message, "آياتي — تعذّر التشغيل", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return 1;
             }
         }
