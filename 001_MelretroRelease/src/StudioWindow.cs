@@ -1077,10 +1077,10 @@ internal static class Studio {
                     StringBuilder message = new StringBuilder(
                         "اتضافت " + Items(Get(value, "added")).Length + " ترجمة.");
                     foreach (string field in new string[] { "skipped", "errors" }) {
-                        foreach (object value2 in Items(Get(value, field))) {
+                        foreach (object entry in Items(Get(value, field))) {
                             // Caps the message at about 1700 characters so a long list of skipped
                             // files cannot produce an oversized dialog.
-                            if (message.Length < 1700) message.AppendLine().Append(value2);
+                            if (message.Length < 1700) message.AppendLine().Append(entry);
                         }
                     }
                     MessageBox.Show(this, message.ToString(), "آياتي",
